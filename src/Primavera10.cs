@@ -1440,7 +1440,7 @@ namespace Primavera10
                         //-------------------------------------
                         // Número do Documento:
                         //-------------------------------------
-                        PrimaveraApp.Base.Series.ProximoNumero("N", cAppUtils.sTipoDoc, cAppUtils.sSeccao, false);
+                        myDoc.NumDoc = PrimaveraApp.Base.Series.ProximoNumero("N", cAppUtils.sTipoDoc, cAppUtils.sSeccao, false);
 
                         bCabec = false;
                     }
@@ -1736,6 +1736,7 @@ namespace Primavera10
 
             if (sMsg != "")
             {
+                cDatabase.ERP_RunQryNoResult("DROP TABLE #TempSerial", out string sMsgTemp);
                 throw new Exception("Erro ao consultar os detalhes do tipo de documento!");
             }
 
@@ -2111,8 +2112,8 @@ namespace Primavera10
 
                 string DoccAgrupado = myDoc.Tipodoc + " " + myDoc.Serie + "/" + myDoc.NumDoc.ToString();
 
-                // The serial table is dropped inside the transaction. It stays behind when an
-                // earlier step throws.
+                // The serial table is dropped inside the transaction. When an earlier step throws,
+                // the finally block drops it.
                 SQLSerial = "DROP TABLE #TempSerial";
                 cDatabase.ERP_RunQryNoResult(SQLSerial, out sMsg);
 
@@ -2161,6 +2162,7 @@ namespace Primavera10
                 //We're done with it, so delete it.
                 cAppUtils.EliminaTabelaTemporaria(TabelaTemporaria);
                 cAppUtils.EliminaTabelaTemporaria(TabelaNrSeries);
+                cDatabase.ERP_RunQryNoResult("DROP TABLE IF EXISTS #TempSerial", out string sMsgTemp);
             }
 
             return (sMsg == "");
@@ -2333,7 +2335,7 @@ namespace Primavera10
                         }
                         else
                         {
-                            nContLin = nContLin + 1;
+                            nContLin = ((List<InvBELinhaInventario>)myInv.Linhas).Count + 1;
                         }
 
                         InvLin = new InvBELinhaInventario();
@@ -2427,11 +2429,10 @@ namespace Primavera10
                             NrSeries2.NumeroSerie = row["SerialNumber"].ToString();
                             NrSeries2.IdNumeroSerie = Guid.NewGuid().ToString();
                             NrSeries.Add(NrSeries2);
-                        }
 
-                        // The serial collection is reassigned even when the row has no serial.
-                        DetExistente.NumerosSerieStock = NrSeries;
-                        InvLin.NumerosSerieStock = NrSeries;
+                            DetExistente.NumerosSerieStock = NrSeries;
+                            InvLin.NumerosSerieStock = NrSeries;
+                        }
                     }
 
                     if (Achou)
