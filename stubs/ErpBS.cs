@@ -95,10 +95,10 @@ namespace ErpBS100
 
         public StdBELista Consulta(string sSql)
         {
-            return new StdBELista { Dados = Le(sSql) };
+            return new StdBELista { Dados = Executa(sSql) };
         }
 
-        internal DataTable Le(string sSql, params SqlParameter[] aParametros)
+        internal DataTable Executa(string sSql, params SqlParameter[] aParametros)
         {
             SqlCommand cmd = new SqlCommand(sSql, oLigacao);
             cmd.Parameters.AddRange(aParametros);
@@ -440,7 +440,7 @@ namespace ErpBS100
             // Um inventário novo fica também no cabeçalho da base de dados, que dá a numeração
             if (!ExisteID(oInv.Id.ToString()))
             {
-                oErp.Le("INSERT INTO INV_CabecInventarios(Id, NumDoc) VALUES(@Id, @NumDoc)", new SqlParameter("@Id", oInv.Id.ToString()), new SqlParameter("@NumDoc", oInv.NumDoc));
+                oErp.Executa("INSERT INTO INV_CabecInventarios(Id, NumDoc) VALUES(@Id, @NumDoc)", new SqlParameter("@Id", oInv.Id.ToString()), new SqlParameter("@NumDoc", oInv.NumDoc));
             }
             Guarda(oInv.Id.ToString(), oInv);
         }
@@ -466,7 +466,7 @@ namespace ErpBS100
         public double DaStockArtigo(string sArtigo, DateTime dtData, string sArmazem, string sLocalizacao, string sLote, string sEstado,
                                     int i1, int i2, int i3, int i4, int i5, int i6, int i7, bool bReservas)
         {
-            DataTable dt = oErp.Le("SELECT SUM(StkActual) FROM ArtigoArmazem WHERE Artigo = @Artigo AND Armazem = @Armazem AND Localizacao = @Localizacao",
+            DataTable dt = oErp.Executa("SELECT SUM(StkActual) FROM ArtigoArmazem WHERE Artigo = @Artigo AND Armazem = @Armazem AND Localizacao = @Localizacao",
                                    new SqlParameter("@Artigo", sArtigo), new SqlParameter("@Armazem", sArmazem), new SqlParameter("@Localizacao", sLocalizacao));
             return dt.Rows[0][0] == DBNull.Value ? 0 : Convert.ToDouble(dt.Rows[0][0]);
         }
@@ -515,7 +515,7 @@ namespace BasBS100
 
         public T Edita(string sCodigo)
         {
-            DataTable dt = oErp.Le("SELECT * FROM " + sTabela + " WHERE " + sChave + " = @Codigo", new SqlParameter("@Codigo", sCodigo));
+            DataTable dt = oErp.Executa("SELECT * FROM " + sTabela + " WHERE " + sChave + " = @Codigo", new SqlParameter("@Codigo", sCodigo));
             if (dt.Rows.Count == 0)
             {
                 return default(T);

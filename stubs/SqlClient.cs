@@ -10,7 +10,7 @@ using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlClient
 {
-    public class SqlConnection : IDisposable
+    public class SqlConnection
     {
         internal SqliteConnection oLigacao;
 
@@ -31,11 +31,6 @@ namespace System.Data.SqlClient
         public void Close()
         {
             oLigacao.Close();
-        }
-
-        public void Dispose()
-        {
-            oLigacao.Dispose();
         }
     }
 
