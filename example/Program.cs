@@ -79,6 +79,8 @@ namespace Exemplo
                 int iTipoContagem = dtCab.Rows[0]["CabKey"].ToString() == "" ? 2 : 1;
                 cAppUtils.sInternalStamp = sDocumento;
 
+                // Ao ERP segue só o cabeçalho ainda pendente
+                dtCab = cDatabase.ERP_RunQryWithResult("SELECT * FROM u_Kapps_StockDocs WHERE Stamp = @Stamp AND Syncr <> 'S'", out sMsg, new SqlParameter("@Stamp", sDocumento));
                 DataTable dtLin = cDatabase.ERP_RunQryWithResult("SELECT * FROM u_Kapps_StockLines WHERE (InternalStampDoc = @Stamp OR OrigStampHeader = @Stamp) AND Syncr <> 'S'",
                                                                  out sMsg, new SqlParameter("@Stamp", sDocumento));
 
