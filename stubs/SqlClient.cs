@@ -146,9 +146,8 @@ namespace System.Data.SqlClient
             switch (sTipo.ToLowerInvariant())
             {
                 case "int": return typeof(int);
-                case "bigint": return typeof(long);
-                case "decimal": case "numeric": case "money": return typeof(decimal);
-                case "float": case "real": return typeof(double);
+                case "decimal": return typeof(decimal);
+                case "real": return typeof(double);
                 case "bit": return typeof(bool);
                 case "integer": case "blob": return typeof(object);
                 default: return typeof(string);

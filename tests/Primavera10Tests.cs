@@ -271,7 +271,7 @@ namespace Primavera10.Tests
             }
         }
 
-        static bool Conta(Empresa e, string sStamp, string sCabKey, int iTipoContagem, out string sMsg)
+        static bool Conta(Empresa e, string sStamp, int iTipoContagem, out string sMsg)
         {
             cAppUtils.sInternalStamp = sStamp;
             DataTable dtCab = e.Sql("SELECT * FROM u_Kapps_StockDocs WHERE Stamp = '" + sStamp + "'");
@@ -297,7 +297,7 @@ namespace Primavera10.Tests
                       + "('C2', 'Y', 'W1', 3, '', '2026-12-14 18:02:00'), ('C2', 'Z', 'W1', 4, '', '2026-12-14 18:03:00')");
 
                 string sMsg;
-                Assert.True(Conta(e, "C2", "", 2, out sMsg), sMsg);
+                Assert.True(Conta(e, "C2", 2, out sMsg), sMsg);
 
                 InvBEInventario myInv = e.Erp.Inventario.Inventarios.EditaID(e.Sql("SELECT Id FROM INV_CabecInventarios WHERE NumDoc = 2026000008").Rows[0][0].ToString());
                 Assert.Equal("1 X 1/1 10 S1/ S1/|2 Y 5/5 0  |3 Z 4/4 0  ", Linhas(myInv));
@@ -315,18 +315,18 @@ namespace Primavera10.Tests
                 e.Sql("INSERT INTO u_Kapps_StockDocs (Stamp, DocumentName, DocDate) VALUES ('C1', 'Contagem', '2026-12-14')");
                 e.Sql("INSERT INTO u_Kapps_StockLines (InternalStampDoc, Ref, Warehouse, Qty, SerialNumber, MovDate) VALUES ('C1', 'X', 'W1', 1, 'S1', '2026-12-14 18:00:00')");
                 string sMsg;
-                Assert.True(Conta(e, "C1", "", 2, out sMsg), sMsg);
+                Assert.True(Conta(e, "C1", 2, out sMsg), sMsg);
                 string sId = e.Sql("SELECT Id FROM INV_CabecInventarios").Rows[0][0].ToString();
 
                 e.Sql("INSERT INTO u_Kapps_StockDocs (Stamp, CabKey, DocumentName, DocDate) VALUES ('C3', '" + sId + "', 'Recontagem', '2026-12-15')");
                 e.Sql("INSERT INTO u_Kapps_StockLines (OrigStampHeader, Ref, Warehouse, Qty, MovDate) VALUES "
                       + "('C3', 'X', 'W1', 2, '2026-12-15 09:00:00'), ('C3', 'Y', 'W1', 4, '2026-12-15 09:01:00')");
-                Assert.True(Conta(e, "C3", sId, 1, out sMsg), sMsg);
+                Assert.True(Conta(e, "C3", 1, out sMsg), sMsg);
                 Assert.Equal("1 X 3/3 10 S1/ S1/|2 Y 4/4 0  ", Linhas(e.Erp.Inventario.Inventarios.EditaID(sId)));
                 Assert.Empty(e.Sql("SELECT * FROM u_Kapps_StockLines WHERE Syncr <> 'S'").Rows);
 
                 e.Sql("INSERT INTO u_Kapps_StockLines (OrigStampHeader, Ref, Warehouse, Qty, MovDate) VALUES ('C3', 'Q', 'W1', 1, '2026-12-15 10:00:00')");
-                Assert.False(Conta(e, "C3", sId, 1, out sMsg));
+                Assert.False(Conta(e, "C3", 1, out sMsg));
                 Assert.Equal("A Referência Q não exite no ERP", sMsg);
                 Assert.Single(e.Sql("SELECT * FROM u_Kapps_StockLines WHERE Syncr <> 'S'").Rows);
             }
