@@ -23,4 +23,6 @@ CREATE TABLE Clientes (Cliente varchar(12) NOT NULL, Nome varchar(100) NOT NULL 
     NumContribuinte varchar(20) NOT NULL DEFAULT '', CondPag varchar(2) NOT NULL DEFAULT '');
 CREATE TABLE ArtigoArmazem (Artigo varchar(48) NOT NULL, Armazem varchar(5) NOT NULL, Localizacao varchar(30) NOT NULL,
     StkActual decimal(18,3) NOT NULL DEFAULT 0);
+-- What the ERP stand-in stores (documents, series, lots), in the order it stored them.
+CREATE TABLE ErpDados (Chave varchar(200) NOT NULL, Valor text NOT NULL);
 CREATE TABLE INV_EstadosInventario (Estado varchar(4) NOT NULL, Descricao varchar(50) NOT NULL DEFAULT '');

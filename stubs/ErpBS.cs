@@ -1,7 +1,9 @@
 // Stand-in for the ERP's SDK: the engine (ErpBS) and the modules that src/Primavera10.cs calls. The
 // ERP, a whole host program, is not rebuilt. Master data is read from the company database
 // (stubs/Erp.sql) through the SQL Server stand-in; documents, series and lots are kept in memory per
-// company, and a transaction can undo them; printing writes one line to the console.
+// company, and a transaction can undo them; the company's database holds them between runs (ErpDados),
+// read when a process first opens the company and written when it is closed; printing writes one line
+// to the console.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -60,15 +62,26 @@ namespace ErpBS100
             oLigacao = new SqlConnection("Data Source=" + sFicheiro);
             oLigacao.Open();
 
+            // Na primeira abertura do processo, os dados que a empresa guardou
             if (!dEmpresas.TryGetValue(sFicheiro, out dDados))
             {
                 dDados = new Dictionary<string, string>();
+                foreach (DataRow row in Executa("SELECT Chave, Valor FROM ErpDados").Rows)
+                {
+                    dDados[row["Chave"].ToString()] = row["Valor"].ToString();
+                }
                 dEmpresas[sFicheiro] = dDados;
             }
         }
 
+        // Guarda os dados da empresa na sua base de dados
         public void FechaEmpresaTrabalho()
         {
+            Executa("DELETE FROM ErpDados");
+            foreach (KeyValuePair<string, string> kv in dDados)
+            {
+                Executa("INSERT INTO ErpDados(Chave, Valor) VALUES(@Chave, @Valor)", new SqlParameter("@Chave", kv.Key), new SqlParameter("@Valor", kv.Value));
+            }
             oLigacao.Close();
         }
 
