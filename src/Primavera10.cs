@@ -347,27 +347,27 @@ namespace Primavera10
                         //Caso positivo atribui o valor ao campo
                         if (property.Name.ToUpper() == sCabUser.ToUpper())
                         {
-                            // The branches compare the .NET type name of the property. Only
-                            // DATETIME, DECIMAL and INT32 can match real CLR type names here, and
-                            // anything unmatched gets the raw string.
+                            // The branches compare the .NET type name of the property. MONEY and
+                            // NUMERIC never match a CLR type name, and anything unmatched gets the
+                            // raw string.
                             if (property.PropertyType.Name.ToUpper() == "DATETIME")
                             {
                                 property.SetValue(PriDoc, cConversions.sysMSSDateToDateTime(sValor), null);
                                 break;
                             }
-                            else if (property.PropertyType.Name.ToUpper() == "FLOAT")
+                            else if (property.PropertyType.Name.ToUpper() == "DOUBLE")
                             {
-                                property.SetValue(PriDoc, cConversions.sysStringToDecimal(sValor), null);
+                                property.SetValue(PriDoc, cConversions.sysStringToDouble(sValor), null);
                                 break;
                             }
-                            else if (property.PropertyType.Name.ToUpper() == "BIGINT")
+                            else if (property.PropertyType.Name.ToUpper() == "INT64")
                             {
-                                property.SetValue(PriDoc, cConversions.sysStringToInt(sValor), null);
+                                property.SetValue(PriDoc, (long)cConversions.sysStringToInt(sValor), null);
                                 break;
                             }
-                            else if (property.PropertyType.Name.ToUpper() == "BIT")
+                            else if (property.PropertyType.Name.ToUpper() == "BOOLEAN")
                             {
-                                property.SetValue(PriDoc, cConversions.sysStringToInt(sValor), null);
+                                property.SetValue(PriDoc, cConversions.sysStringToInt(sValor) != 0, null);
                                 break;
                             }
                             else if (property.PropertyType.Name.ToUpper() == "DECIMAL")
@@ -2106,9 +2106,13 @@ namespace Primavera10
                     }
                 }
 
-                // Actualiza can report problems in sMsg without throwing. The next query
-                // overwrites that sMsg.
+                // Actualiza can report problems in sMsg without throwing: they stop the document.
                 PrimaveraApp.Inventario.Transferencias.Actualiza(myDoc, ref sMsg);
+
+                if (sMsg != "")
+                {
+                    throw new Exception(sMsg);
+                }
 
                 string DoccAgrupado = myDoc.Tipodoc + " " + myDoc.Serie + "/" + myDoc.NumDoc.ToString();
 
@@ -2672,13 +2676,16 @@ namespace Primavera10
 
 
         /// <summary>
-        /// Opens its own engine and company and replaces the shared PrimaveraApp, then prints a
-        /// sales document. Any failure returns false with the reason in sMsg.
+        /// Closes the open company, opens its own engine and company as the shared PrimaveraApp,
+        /// then prints a sales document. Any failure returns false with the reason in sMsg.
         /// </summary>
         public static bool Imprime(string doc, string serie, int num, string filial, short copias, string report, out string sMsg)
         {
 
             sMsg = "";
+
+            // Fecha a empresa que estiver aberta antes de a substituir
+            pDisposeAPI();
 
             // Cria uma instância à BSO de Gestão Comercial
             try

@@ -127,6 +127,8 @@ namespace VndBE100
         public string Nome { get; set; } = "";
         public DateTime DataDoc { get; set; }
         public int NumDoc { get; set; }
+        public double Cambio { get; set; }
+        public bool Fechado { get; set; }
         public StdBECampos CamposUtil { get; set; } = new StdBECampos();
     }
 }

@@ -77,12 +77,16 @@ namespace Primavera10.Tests
             Assert.True(P10.InsereCampoUtilizador(myDoc, campos, "nome", "Cliente X"));
             P10.InsereCampoUtilizador(myDoc, campos, "DataDoc", "2026-12-14");
             P10.InsereCampoUtilizador(myDoc, campos, "NumDoc", "7");
+            P10.InsereCampoUtilizador(myDoc, campos, "Cambio", "1,25");
+            P10.InsereCampoUtilizador(myDoc, campos, "Fechado", "1");
             P10.InsereCampoUtilizador(myDoc, campos, "CDU_Obs", "urgente");
             P10.InsereCampoUtilizador(myDoc, campos, "Nome", "");
 
             Assert.Equal("Cliente X", myDoc.Nome);
             Assert.Equal(new DateTime(2026, 12, 14), myDoc.DataDoc);
             Assert.Equal(7, myDoc.NumDoc);
+            Assert.Equal(1.25, myDoc.Cambio);
+            Assert.True(myDoc.Fechado);
             Assert.Equal("urgente", campos["CDU_Obs"].Valor);
             Assert.ThrowsAny<Exception>(() => P10.InsereCampoUtilizador(myDoc, campos, "CDU_Falta", "x"));
         }
