@@ -22,7 +22,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J1_AbreEFechaAEmpresa_EFalhaParaUmaEmpresaQueNaoExiste()
+        public void AbreEFechaAEmpresa_EFalhaParaUmaEmpresaQueNaoExiste()
         {
             string sMsg;
             using (new Empresa())
@@ -50,7 +50,7 @@ namespace Primavera10.Tests
         [InlineData("2", "TRA", "S", "Stock")]
         [InlineData("2", "TRX", "", "")]
         [InlineData("2", "NADA", "", "")]
-        public void J2_ClassificaOTipoDeDocumento(string sProcesso, string sTipoDoc, string sEsperado, string sFamilia)
+        public void ClassificaOTipoDeDocumento(string sProcesso, string sTipoDoc, string sEsperado, string sFamilia)
         {
             using (new Empresa("DSO", sTipoDoc))
             {
@@ -68,7 +68,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J3_InsereCamposDoCabecalhoEDeUtilizador()
+        public void InsereCamposDoCabecalhoEDeUtilizador()
         {
             VndBEDocumentoVenda myDoc = new VndBEDocumentoVenda();
             StdBECampos campos = new StdBECampos();
@@ -92,7 +92,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J4_CompraDSO_JuntaLinhasIguaisSeguidas_ConverteUnidades_CriaLotes_MarcaEImprime()
+        public void CompraDSO_JuntaLinhasIguaisSeguidas_ConverteUnidades_CriaLotes_MarcaEImprime()
         {
             CultureInfo culturaAnterior = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("pt-PT");
@@ -133,7 +133,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J4_CompraDSO_SeriesEmGrelhaTemDeSerTantasQuantasAQuantidade()
+        public void CompraDSO_SeriesEmGrelhaTemDeSerTantasQuantasAQuantidade()
         {
             using (Empresa e = new Empresa())
             {
@@ -160,7 +160,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J4_CompraDCO_TransformaAEncomenda_FechaACopiaComentariosEPortes_EUmaFalhaFicaNoLog()
+        public void CompraDCO_TransformaAEncomenda_FechaACopiaComentariosEPortes_EUmaFalhaFicaNoLog()
         {
             using (Empresa e = new Empresa("DCO"))
             {
@@ -200,7 +200,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J5_DocumentoInterno_NumeraPelaSerieEPreencheAEntidade()
+        public void DocumentoInterno_NumeraPelaSerieEPreencheAEntidade()
         {
             using (Empresa e = new Empresa("DSO", "ECL"))
             {
@@ -229,7 +229,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J6_Transferencia_AgrupaAsLinhas_ComSeriesEmGrelhaDoStockEUnica()
+        public void Transferencia_AgrupaAsLinhas_ComSeriesEmGrelhaDoStockEUnica()
         {
             using (Empresa e = new Empresa("DSO", "SAI"))
             {
@@ -257,7 +257,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J6_Transferencia_QueFalhaNaoImpedeAProxima()
+        public void Transferencia_QueFalhaNaoImpedeAProxima()
         {
             using (Empresa e = new Empresa("DSO", "SAI"))
             {
@@ -290,7 +290,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J7_ContagemNova_NumeraPeloAnoELinhaASeguirALinha()
+        public void ContagemNova_NumeraPeloAnoELinhaASeguirALinha()
         {
             using (Empresa e = new Empresa())
             {
@@ -312,7 +312,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J7_ContagemExistente_SomaAsLinhasIguaisEAcrescentaAsNovas_EFalhaParaUmArtigoDesconhecido()
+        public void ContagemExistente_SomaAsLinhasIguaisEAcrescentaAsNovas_EFalhaParaUmArtigoDesconhecido()
         {
             using (Empresa e = new Empresa())
             {
@@ -337,7 +337,7 @@ namespace Primavera10.Tests
         }
 
         [Fact]
-        public void J8_ImprimeUmDocumentoDeVenda()
+        public void ImprimeUmDocumentoDeVenda()
         {
             using (Empresa e = new Empresa())
             {
