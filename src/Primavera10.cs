@@ -739,7 +739,7 @@ namespace Primavera10
                             Serial = rowOld["Serial"].ToString();
 
                             CmpBELinhaDocumentoCompra myLin = null;
-                            CmpBELinhaDocumentoCompra myLinNova = null;
+                            CmpBELinhaDocumentoCompra myLinEncomenda = null;
 
 
                             // Vai buscar o Artigo no Primavera
@@ -772,7 +772,7 @@ namespace Primavera10
 
                                 // Opens the source order line by its number so lot and closed
                                 // state can be set on it.
-                                myLinNova = myDocFechar.Linhas.GetEdita(cConversions.sysStringToInt(StampDossierPai));
+                                myLinEncomenda = myDocFechar.Linhas.GetEdita(cConversions.sysStringToInt(StampDossierPai));
 
                                 //----------------------
                                 // Lote
@@ -811,9 +811,9 @@ namespace Primavera10
                                 // Fim do Lote
                                 //----------------------
 
-                                if (myLinNova.Lote == null || myLinNova.Lote == "")
+                                if (myLinEncomenda.Lote == null || myLinEncomenda.Lote == "")
                                 {
-                                    myLinNova.Lote = Lot;
+                                    myLinEncomenda.Lote = Lot;
                                     PrimaveraApp.Compras.Documentos.Actualiza(myDocFechar);
                                 }
 
@@ -821,7 +821,7 @@ namespace Primavera10
                                 // order.
                                 if (cAppUtils.sFecha == "F")
                                 {
-                                    myLinNova.Fechado = true;
+                                    myLinEncomenda.Fechado = true;
                                     PrimaveraApp.Compras.Documentos.Actualiza(myDocFechar);
                                 }
 
@@ -1016,7 +1016,7 @@ namespace Primavera10
                             // line's values.
                             if (cAppUtils.sDocTipo.ToUpper() == "DCO" && StampBI != "")
                             {
-                                camposUtLinha = myLinNova.CamposUtil;
+                                camposUtLinha = myLinEncomenda.CamposUtil;
                             }
 
                             string valorLinha = rowOld["LinUserField1"].ToString();
@@ -1333,7 +1333,7 @@ namespace Primavera10
                     if (bCabec)
                     {
                         Filial = PrimaveraApp.Base.Filiais.CodigoFilial;
-                        string FornSt = row["EntityNumber"].ToString();
+                        string EntidadeSt = row["EntityNumber"].ToString();
 
                         BasBEFornecedor myForn = null;
                         BasBECliente myClien = null;
@@ -1346,9 +1346,9 @@ namespace Primavera10
 
                         // The entity is set only when EntityNumber is filled. sCFType, as set by
                         // pTipoDocIntegrar, picks client or supplier.
-                        if (cAppUtils.sCFType.ToUpper() == "C" && FornSt != "")
+                        if (cAppUtils.sCFType.ToUpper() == "C" && EntidadeSt != "")
                         {
-                            myClien = PrimaveraApp.Base.Clientes.Edita(FornSt);
+                            myClien = PrimaveraApp.Base.Clientes.Edita(EntidadeSt);
 
                             myDoc.TipoEntidade = "C";
                             myDoc.CondicaoPagamento = myClien.CondPag;
@@ -1357,12 +1357,12 @@ namespace Primavera10
                             myDoc.Localidade = myClien.Localidade;
                             myDoc.CodPostal = myClien.CodigoPostal;
                             myDoc.NumContribuinte = myClien.NumContribuinte;
-                            myDoc.Entidade = FornSt;
+                            myDoc.Entidade = EntidadeSt;
 
                         }
-                        else if (cAppUtils.sCFType.ToUpper() == "F" && FornSt != "")
+                        else if (cAppUtils.sCFType.ToUpper() == "F" && EntidadeSt != "")
                         {
-                            myForn = PrimaveraApp.Base.Fornecedores.Edita(FornSt);
+                            myForn = PrimaveraApp.Base.Fornecedores.Edita(EntidadeSt);
 
                             myDoc.TipoEntidade = "F";
                             myDoc.CondicaoPagamento = myForn.CondPag;
@@ -1371,7 +1371,7 @@ namespace Primavera10
                             myDoc.Localidade = myForn.Localidade;
                             myDoc.CodPostal = myForn.CodigoPostal;
                             myDoc.NumContribuinte = myForn.NumContribuinte;
-                            myDoc.Entidade = FornSt;
+                            myDoc.Entidade = EntidadeSt;
                         }
                         PrimaveraApp.Internos.Documentos.PreencheDadosRelacionados(myDoc);
 
@@ -1785,7 +1785,7 @@ namespace Primavera10
                     if (bCabec)
                     {
                         Filial = PrimaveraApp.Base.Filiais.CodigoFilial;
-                        DateTime modified = System.DateTime.Now;
+                        DateTime dataAtual = DateTime.Now;
 
                         myDoc.Filial = Filial;
                         myDoc.Tipodoc = cAppUtils.sTipoDoc;
@@ -1795,7 +1795,7 @@ namespace Primavera10
                         //Preenche os dados que estão do lado do Cliente / Fornecedor
                         PrimaveraApp.Inventario.Transferencias.PreencheDadosRelacionados(myDoc);
 
-                        myDoc.Data = modified;
+                        myDoc.Data = dataAtual;
                         // Transfers carry no entity.
                         myDoc.TipoEntidade = "";
 
@@ -1878,7 +1878,7 @@ namespace Primavera10
                     BasBEArtigo ArtigoPR = PrimaveraApp.Base.Artigos.Edita(Ref);
 
                     // Vai buscar o Tipo de artigo no Primavera
-                    BasBETipoArtigo ArtigoPRTipoDoc = PrimaveraApp.Base.TiposArtigo.Edita(ArtigoPR.TipoArtigo);
+                    BasBETipoArtigo TipoArtigoPR = PrimaveraApp.Base.TiposArtigo.Edita(ArtigoPR.TipoArtigo);
 
                     double dValorOriginal = 0;
 
@@ -1942,7 +1942,7 @@ namespace Primavera10
                     myLin.VariavelB = dValorOriginal;
                     myLin.VariavelC = dValorOriginal;
                     myLin.INV_EstadoOrigem = "DISP";
-                    myLin.TipoLinha = ArtigoPRTipoDoc.TipoLinha;
+                    myLin.TipoLinha = TipoArtigoPR.TipoLinha;
                     myLin.Unidade = row["Qty2UM"].ToString();
                     myLin.FactorConv = Qty / Qty2;
 
@@ -1958,7 +1958,7 @@ namespace Primavera10
                     myLinDestino.VariavelB = dValorOriginal;
                     myLinDestino.VariavelC = dValorOriginal;
                     myLinDestino.INV_EstadoDestino = "DISP";
-                    myLinDestino.TipoLinha = ArtigoPRTipoDoc.TipoLinha;
+                    myLinDestino.TipoLinha = TipoArtigoPR.TipoLinha;
                     myLinDestino.Unidade = row["Qty2UM"].ToString();
                     myLinDestino.FactorConv = Qty / Qty2;
 
@@ -2032,13 +2032,13 @@ namespace Primavera10
                         else
                         {
                             //strid to get id of serial number
-                            DataTable dr = cDatabase.ERP_RunQryWithResult("SELECT TOP 1 idNumeroSerie "
+                            DataTable dtId = cDatabase.ERP_RunQryWithResult("SELECT TOP 1 idNumeroSerie "
                                                                                 + "FROM LinhasNumSerie WITH(NOLOCK) "
                                                                                 + "WHERE NumSerie = '" + EscapaSql(Serial) + "' and (Modulo = 'C' or Modulo = 'N') "
                                                                                 + "ORDER BY NumRegisto DESC", out sMsg);
                             // A single serial must already exist in the ERP (modules C or N).
                             // Otherwise the document aborts.
-                            if (dr.Rows.Count != 1)
+                            if (dtId.Rows.Count != 1)
                             {
                                 throw new Exception("Não existe o número de série " + Serial + " do artigo " + Ref);
                             }
@@ -2047,7 +2047,7 @@ namespace Primavera10
                             NrSeries2.NumeroSerie = Serial;
                             NrSeries2.Modulo = "N";
                             NrSeries2.Manual = 0;
-                            NrSeries2.IdNumeroSerie = dr.Rows[0][0].ToString();
+                            NrSeries2.IdNumeroSerie = dtId.Rows[0][0].ToString();
 
                             NrSeries.Insere(NrSeries2);
                             myLinDestino.NumerosSerie = NrSeries;
@@ -2114,7 +2114,7 @@ namespace Primavera10
                     throw new Exception(sMsg);
                 }
 
-                string DoccAgrupado = myDoc.Tipodoc + " " + myDoc.Serie + "/" + myDoc.NumDoc.ToString();
+                string DocAgrupado = myDoc.Tipodoc + " " + myDoc.Serie + "/" + myDoc.NumDoc.ToString();
 
                 // The serial table is dropped inside the transaction. When an earlier step throws,
                 // the finally block drops it.
@@ -2126,7 +2126,7 @@ namespace Primavera10
                     throw new Exception("Erro a eliminar a tabela temporaria!");
                 }
 
-                cAppUtils.ActualizaLinhas(DoccAgrupado, TabelaTemporaria, myDoc.ID);
+                cAppUtils.ActualizaLinhas(DocAgrupado, TabelaTemporaria, myDoc.ID);
 
                 //Fecha a transacção
                 PrimaveraApp.TerminaTransaccao();
@@ -2181,7 +2181,7 @@ namespace Primavera10
 
             bool transStarted = false;
             int nContLin = 0;
-            bool Achou = false;
+            bool bLinhaNova = false;
 
             InvBEInventario myInv = null;
             InvBELinhaInventario InvLin = null;
@@ -2263,13 +2263,13 @@ namespace Primavera10
                 }
 
 
-                string DocsCopiados = "";
+                string sArmazemInventario = "";
                 double QuantidadeArtigo = 0;
 
                 foreach (DataRow row in dtLin.Rows)
                 {
-                    // Achou true means no matching line yet, so a new line is created.
-                    Achou = true;
+                    // Until a matching line is found, the row makes a new line.
+                    bLinhaNova = true;
 
                     string sArmazemOrigem = row["Warehouse"].ToString();
                     string sLocalizacaoOrigem = row["Location"].ToString();
@@ -2320,7 +2320,7 @@ namespace Primavera10
                         {
                             nContLin = counter;
 
-                            Achou = false;
+                            bLinhaNova = false;
                             break;
                         }
 
@@ -2328,7 +2328,7 @@ namespace Primavera10
                     }
 
 
-                    if (Achou)
+                    if (bLinhaNova)
                     {
                         if (TipoContagem == 1)
                         {
@@ -2366,7 +2366,7 @@ namespace Primavera10
 
                     InvBEEstadoInventario EstInv = PrimaveraApp.Inventario.EstadosInventario.Edita("DISP");
 
-                    if (Achou)
+                    if (bLinhaNova)
                     {
                         InvLin.Artigo = row["Ref"].ToString();
                         InvLin.Descricao = row["Description"].ToString();
@@ -2391,15 +2391,15 @@ namespace Primavera10
 
                         // The first row's warehouse is kept. It fills empty locations and becomes
                         // the header warehouse of a new inventory.
-                        if (DocsCopiados == "")
+                        if (sArmazemInventario == "")
                         {
-                            DocsCopiados = sArmazemOrigem;
+                            sArmazemInventario = sArmazemOrigem;
                         }
 
 
                         if (row["Location"].ToString() == "")
                         {
-                            InvLin.Localizacao = DocsCopiados;
+                            InvLin.Localizacao = sArmazemInventario;
                         }
                         else
                         {
@@ -2410,7 +2410,7 @@ namespace Primavera10
                     {
                         if (row["Location"].ToString() == "")
                         {
-                            InvLin.Localizacao = DocsCopiados;
+                            InvLin.Localizacao = sArmazemInventario;
                         }
                         else
                         {
@@ -2439,7 +2439,7 @@ namespace Primavera10
                         }
                     }
 
-                    if (Achou)
+                    if (bLinhaNova)
                     {
                         InvDet = new InvBEDetalheLinhaInventario();
                         InvDet.Id = Guid.Parse(PrimaveraApp.DSO.Plat.FuncoesGlobais.CriaGuid(true));
@@ -2470,7 +2470,7 @@ namespace Primavera10
 
                 if (TipoContagem == 2)
                 {
-                    myInv.Armazem = DocsCopiados;
+                    myInv.Armazem = sArmazemInventario;
                 }
 
                 PrimaveraApp.Inventario.Inventarios.Actualiza(myInv, "");
@@ -2538,7 +2538,7 @@ namespace Primavera10
         public static DataTable Agrupa(DataTable dtORIGINAL, string sTabelaTemporariaAllStamps2, string sTabelaTemporariaSerialStamps)
         {
             string StampLinha;
-            string StampAux;
+            string StampGrupo;
             DataTable dt = new DataTable();
 
             //-----------------
@@ -2570,19 +2570,19 @@ namespace Primavera10
             dt.Columns.Add("EntityType", typeof(string));
             dt.Columns.Add("EntityNumber", typeof(string));
 
-            bool bLinha = false;
-            DataRow drJaExiste;
+            bool bAgrupada = false;
+            DataRow drNova;
 
             foreach (DataRow row in dtORIGINAL.Rows)
             {
                 StampLinha = row["StampLin"].ToString();
-                StampAux = StampLinha;
+                StampGrupo = StampLinha;
 
                 // Every source stamp is recorded so all rows get marked, including those merged
                 // away.
                 cAppUtils.InsereStampTabelaTemporaria(StampLinha, sTabelaTemporariaAllStamps2);
 
-                bLinha = false;
+                bAgrupada = false;
                 foreach (DataRow rowNew in dt.Rows)
                 {
                     if (row["Ref"].ToString() == rowNew["Ref"].ToString() &&
@@ -2613,53 +2613,53 @@ namespace Primavera10
                         // 0.3.
                         rowNew["Qty2"] = Convert.ToDecimal(rowNew["Qty2"]) + Convert.ToDecimal(row["Qty2"]);
 
-                        StampAux = rowNew["StampLin"].ToString();
+                        StampGrupo = rowNew["StampLin"].ToString();
 
 
-                        bLinha = true;
+                        bAgrupada = true;
                         break;
                     }
                 }
 
-                if (!bLinha)
+                if (!bAgrupada)
                 {
-                    drJaExiste = dt.NewRow();
-                    drJaExiste["StampLin"] = row["StampLin"].ToString();
-                    drJaExiste["Ref"] = row["Ref"].ToString();
-                    drJaExiste["Qty2UM"] = row["Qty2UM"].ToString();
-                    drJaExiste["Lot"] = row["Lot"].ToString();
-                    drJaExiste["UnitPrice"] = row["UnitPrice"].ToString();
-                    drJaExiste["Serial"] = row["Serial"].ToString();
-                    drJaExiste["TipoNumeroSerie"] = row["TipoNumeroSerie"].ToString();
-                    drJaExiste["Warehouse"] = row["Warehouse"].ToString();
-                    drJaExiste["Location"] = row["Location"].ToString();
-                    drJaExiste["WarehouseOut"] = row["WarehouseOut"].ToString();
-                    drJaExiste["LocationOut"] = row["LocationOut"].ToString();
-                    drJaExiste["ProductionDate"] = row["ProductionDate"].ToString();
-                    drJaExiste["MovDate"] = row["MovDate"].ToString();
-                    drJaExiste["Validade"] = row["Validade"].ToString();
-                    drJaExiste["CabUserField1"] = row["CabUserField1"].ToString();
-                    drJaExiste["CabUserField2"] = row["CabUserField2"].ToString();
-                    drJaExiste["CabUserField3"] = row["CabUserField3"].ToString();
-                    drJaExiste["LinUserField1"] = row["LinUserField1"].ToString();
-                    drJaExiste["LinUserField2"] = row["LinUserField2"].ToString();
-                    drJaExiste["LinUserField3"] = row["LinUserField3"].ToString();
-                    drJaExiste["EntityType"] = row["EntityType"].ToString();
-                    drJaExiste["EntityNumber"] = row["EntityNumber"].ToString();
+                    drNova = dt.NewRow();
+                    drNova["StampLin"] = row["StampLin"].ToString();
+                    drNova["Ref"] = row["Ref"].ToString();
+                    drNova["Qty2UM"] = row["Qty2UM"].ToString();
+                    drNova["Lot"] = row["Lot"].ToString();
+                    drNova["UnitPrice"] = row["UnitPrice"].ToString();
+                    drNova["Serial"] = row["Serial"].ToString();
+                    drNova["TipoNumeroSerie"] = row["TipoNumeroSerie"].ToString();
+                    drNova["Warehouse"] = row["Warehouse"].ToString();
+                    drNova["Location"] = row["Location"].ToString();
+                    drNova["WarehouseOut"] = row["WarehouseOut"].ToString();
+                    drNova["LocationOut"] = row["LocationOut"].ToString();
+                    drNova["ProductionDate"] = row["ProductionDate"].ToString();
+                    drNova["MovDate"] = row["MovDate"].ToString();
+                    drNova["Validade"] = row["Validade"].ToString();
+                    drNova["CabUserField1"] = row["CabUserField1"].ToString();
+                    drNova["CabUserField2"] = row["CabUserField2"].ToString();
+                    drNova["CabUserField3"] = row["CabUserField3"].ToString();
+                    drNova["LinUserField1"] = row["LinUserField1"].ToString();
+                    drNova["LinUserField2"] = row["LinUserField2"].ToString();
+                    drNova["LinUserField3"] = row["LinUserField3"].ToString();
+                    drNova["EntityType"] = row["EntityType"].ToString();
+                    drNova["EntityNumber"] = row["EntityNumber"].ToString();
 
 
-                    drJaExiste["Qty"] = Convert.ToDecimal(row["Qty"].ToString());
-                    drJaExiste["Qty2"] = Convert.ToDecimal(row["Qty2"].ToString());
+                    drNova["Qty"] = Convert.ToDecimal(row["Qty"].ToString());
+                    drNova["Qty2"] = Convert.ToDecimal(row["Qty2"].ToString());
 
-                    StampAux = row["StampLin"].ToString();
+                    StampGrupo = row["StampLin"].ToString();
 
-                    dt.Rows.Add(drJaExiste);
+                    dt.Rows.Add(drNova);
                 }
 
                 // Copies the row's captured serials under the group's stamp. pDocStock can then
                 // fetch all serials of a group with one stamp.
                 string SQLCommand = "INSERT INTO " + sTabelaTemporariaSerialStamps + "(StampLin, Serial)";
-                SQLCommand = SQLCommand + " SELECT '" + EscapaSql(StampAux) + "', Serial FROM u_Kapps_Serials WHERE StampLin='" + EscapaSql(StampLinha) + "'";
+                SQLCommand = SQLCommand + " SELECT '" + EscapaSql(StampGrupo) + "', Serial FROM u_Kapps_Serials WHERE StampLin='" + EscapaSql(StampLinha) + "'";
 
 
                 cDatabase.ERP_RunQryNoResult(SQLCommand, out string sMsgTemp);
