@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using Microsoft.CSharp.RuntimeBinder;
 using ErpBS100;
 using StdBE100;
 using BasBE100;
@@ -98,7 +96,7 @@ namespace Primavera10
 
                 // Platform 1 opens the company as Profissional. Any other value opens it as
                 // Empresarial.
-                if (cAppUtils.iPlataforma.ToString() == "1")
+                if (cAppUtils.iPlataforma == 1)
                     PrimaveraApp.AbreEmpresaTrabalho(StdBETipos.EnumTipoPlataforma.tpProfissional, sCodEmp, sUtil, sPass, StdBETipos.EmunTipoLigacao.Default, myTrans, sInstance, bIntegratedSecurity);
                 else
                     PrimaveraApp.AbreEmpresaTrabalho(StdBETipos.EnumTipoPlataforma.tpEmpresarial, sCodEmp, sUtil, sPass, StdBETipos.EmunTipoLigacao.Default, myTrans, sInstance, bIntegratedSecurity);
@@ -144,9 +142,7 @@ namespace Primavera10
                 string SQLProcess = "SELECT TypeID FROM u_Kapps_Processes WHERE ProcessId=" + cAppUtils.sProcessIDSelecionado;
                 bool bCompararDoc = true;
 
-                DataTable dtabela = new DataTable();
-
-                dtabela = cDatabase.ERP_RunQryWithResult(SQLProcess, out sMsg);
+                DataTable dtabela = cDatabase.ERP_RunQryWithResult(SQLProcess, out sMsg);
 
                 if (dtabela != null)
                 {
@@ -852,16 +848,12 @@ namespace Primavera10
 
                                 string BO2Ser = myDocFechar.Serie;
 
-                                // The transformed quantity is the grouped second-unit quantity
-                                // Qtd2.
-                                double BO2BaseIva = Convert.ToDouble(Qtd2);
-
                                 string Doctype2 = myDocFechar.Tipodoc;
                                 int NumDoc2 = myDocFechar.NumDoc;
                                 int linha2 = cConversions.sysStringToInt(StampDossierPai);
 
 
-                                PrimaveraApp.Compras.Documentos.AdicionaLinhaTransformada(myDoc, Doctype2, NumDoc2, linha2, ref Filial, ref BO2Ser, BO2BaseIva);
+                                PrimaveraApp.Compras.Documentos.AdicionaLinhaTransformada(myDoc, Doctype2, NumDoc2, linha2, ref Filial, ref BO2Ser, Qtd2);
                                 // Assumes the transformed line landed at position nLinhaDoc.
                                 myLin = myDoc.Linhas.GetEdita(nLinhaDoc);
 
@@ -1167,7 +1159,7 @@ namespace Primavera10
                         string newSQL = "SELECT StampBo"
                                         + " FROM u_Kapps_DossierLin "
                                         + " WHERE stampbo IN(" + ListaSql(cAppUtils.sInternalStamp) + ") "
-                                        + " AND StampBi <> '' and TerminalID = " + int.Parse(cAppUtils.sTerminalID.ToString().Trim()).ToString() + " ";
+                                        + " AND StampBi <> '' and TerminalID = " + int.Parse(cAppUtils.sTerminalID.Trim()).ToString() + " ";
                         newSQL = newSQL + " GROUP BY StampBo";
 
 
@@ -1265,7 +1257,7 @@ namespace Primavera10
                         string sTmp;
 
                         cAppUtils.AddLog("Debug", "A imprimir o documento", 1, out sTmp, false);
-                        PrimaveraApp.Compras.Documentos.ImprimeDocumento(myDoc.Tipodoc, myDoc.Serie, myDoc.NumDoc, myDoc.Filial, Convert.ToInt32(cAppUtils.iNumeroCopias), cAppUtils.sNomeReport, false, "");
+                        PrimaveraApp.Compras.Documentos.ImprimeDocumento(myDoc.Tipodoc, myDoc.Serie, myDoc.NumDoc, myDoc.Filial, cAppUtils.iNumeroCopias, cAppUtils.sNomeReport, false, "");
                         cAppUtils.AddLog("Debug", "Documento impresso", 1, out sTmp, false);
                     }
                 }
@@ -1472,7 +1464,6 @@ namespace Primavera10
 
                     StampBI = row["StampBi"].ToString();
                     StampLinha = row["StampLin"].ToString();
-                    string StampBI2 = row["StampLin"].ToString();
 
                     cAppUtils.InsereStampTabelaTemporaria(row["StampLin"].ToString(), TabelaTemporaria);
 
@@ -1665,7 +1656,7 @@ namespace Primavera10
                         string sTmp;
 
                         cAppUtils.AddLog("Debug", "A imprimir o documento", 1, out sTmp, false);
-                        PrimaveraApp.Internos.Documentos.ImprimeDocumento(myDoc.Tipodoc, myDoc.Serie, myDoc.NumDoc, myDoc.Filial, Convert.ToInt32(cAppUtils.iNumeroCopias), cAppUtils.sNomeReport, false, "");
+                        PrimaveraApp.Internos.Documentos.ImprimeDocumento(myDoc.Tipodoc, myDoc.Serie, myDoc.NumDoc, myDoc.Filial, cAppUtils.iNumeroCopias, cAppUtils.sNomeReport, false, "");
                         cAppUtils.AddLog("Debug", "Documento impresso", 1, out sTmp, false);
                     }
                 }
@@ -1909,8 +1900,6 @@ namespace Primavera10
                             dtCriado = cConversions.sysMSSDateToDateTime(row["MovDate"].ToString());
                         }
 
-                        // The value fetched into sLote is not used further.
-                        string sLote = PrimaveraApp.Inventario.ArtigosLotes.DaLoteEntrada(Ref);
 
                         DateTime dtQuandoUsar;
                         if (row["Validade"].ToString() != "")
@@ -2142,7 +2131,7 @@ namespace Primavera10
                         cAppUtils.AddLog("Debug", "A imprimir o documento", 1, out sTmp, false);
 
                         // Printing goes through the internal documents module.
-                        PrimaveraApp.Internos.Documentos.ImprimeDocumento(myDoc.Tipodoc, myDoc.Serie, myDoc.NumDoc, myDoc.Filial, Convert.ToInt32(cAppUtils.iNumeroCopias), cAppUtils.sNomeReport, false, "");
+                        PrimaveraApp.Internos.Documentos.ImprimeDocumento(myDoc.Tipodoc, myDoc.Serie, myDoc.NumDoc, myDoc.Filial, cAppUtils.iNumeroCopias, cAppUtils.sNomeReport, false, "");
                         cAppUtils.AddLog("Debug", "Documento impresso", 1, out sTmp, false);
                     }
                 }
@@ -2281,18 +2270,7 @@ namespace Primavera10
                     }
 
                     string Ref = row["Ref"].ToString();
-                    string Design = row["Description"].ToString();
                     string sLote = row["Lot"].ToString();
-                    DateTime dtStock = DateTime.Parse(row["MovDate"].ToString());
-                    // Seconds and milliseconds are dropped. For example, 10:15:42.300 becomes
-                    // 10:15:00.
-                    dtStock = dtStock.AddSeconds(-dtStock.Second);
-                    dtStock = dtStock.AddMilliseconds(-dtStock.Millisecond);
-
-                    DateTime dtValidade = cConversions.sysMSSDateToDateTime(row["Validade"].ToString());
-                    string sProducao = row["ProductionDate"].ToString();
-
-                    double QtdPesquisa = cConversions.sysStringToDouble(row["Qty"].ToString());
 
                     int counter = 0;
 
@@ -2330,17 +2308,9 @@ namespace Primavera10
 
                     if (bLinhaNova)
                     {
-                        if (TipoContagem == 1)
-                        {
-                            // A new line number on an existing inventory is the current count plus
-                            // 1. A new inventory numbers lines 1, 2, 3 in the order they are
-                            // created.
-                            nContLin = ((List<InvBELinhaInventario>)myInv.Linhas).Count + 1;
-                        }
-                        else
-                        {
-                            nContLin = ((List<InvBELinhaInventario>)myInv.Linhas).Count + 1;
-                        }
+                        // A new line is numbered after the lines already there, in an existing
+                        // inventory as in a new one.
+                        nContLin = ((List<InvBELinhaInventario>)myInv.Linhas).Count + 1;
 
                         InvLin = new InvBELinhaInventario();
                     }
@@ -2427,7 +2397,6 @@ namespace Primavera10
 
                         if (row["SerialNumber"].ToString() != "")
                         {
-                            NrSeries = new BasBENumerosSerie();
                             NrSeries = InvLin.NumerosSerieStock;
                             NrSeries2 = new BasBENumeroSerie();
                             NrSeries2.NumeroSerie = row["SerialNumber"].ToString();
@@ -2713,7 +2682,7 @@ namespace Primavera10
 
                 bool bIntegratedSecurity = true;
 
-                if (cAppUtils.iPlataforma.ToString() == "1")
+                if (cAppUtils.iPlataforma == 1)
                     PrimaveraApp.AbreEmpresaTrabalho(StdBETipos.EnumTipoPlataforma.tpProfissional, sCodEmp, sUtil, sPass, StdBETipos.EmunTipoLigacao.Default, myTrans, sInstance, bIntegratedSecurity);
                 else
                     PrimaveraApp.AbreEmpresaTrabalho(StdBETipos.EnumTipoPlataforma.tpEmpresarial, sCodEmp, sUtil, sPass, StdBETipos.EmunTipoLigacao.Default, myTrans, sInstance, bIntegratedSecurity);
@@ -2727,8 +2696,6 @@ namespace Primavera10
             try
             {
 
-                string sFilialEmp = PrimaveraApp.Base.Filiais.CodigoFilial;
-                // The filial argument is used for printing. sFilialEmp is read but not passed on.
                 PrimaveraApp.Vendas.Documentos.ImprimeDocumento(doc, serie, num, filial, copias, report, false, "", 1);
             }
             catch (Exception ex)

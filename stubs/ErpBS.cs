@@ -397,14 +397,6 @@ namespace ErpBS100
             DateTime[] datas = oErp.Copia<DateTime[]>("Lotes/" + sArtigo + "/" + sLote);
             return datas == null ? DateTime.MinValue : datas[1];
         }
-
-        // O primeiro lote registado do artigo
-        public string DaLoteEntrada(string sArtigo)
-        {
-            string sPrefixo = "Lotes/" + sArtigo + "/";
-            string sChave = oErp.dDados.Keys.FirstOrDefault(k => k.StartsWith(sPrefixo));
-            return sChave == null ? "" : sChave.Substring(sPrefixo.Length);
-        }
     }
 
     public class InvBSTransferencias : ErpDocumentos<InvBEDocumentoTransf>
